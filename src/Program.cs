@@ -10,7 +10,7 @@ class Program
 {
     private const string Owner = "ValteNex";
     private const string Repo = "ValteNex-Racer";
-    private const string ApiUrl = $"https://api.github.com/repos/{Owner}/{Repo}/releases/latest";
+    private static readonly string ApiUrl = $"{Environment.GetEnvironmentVariable("GITHUB_API_URL") ?? "https://api.github.com"}/repos/{Owner}/{Repo}/releases/latest";
 
     static async Task Main()
     {
