@@ -57,7 +57,7 @@ class Program
                 return;
             }
         }
-        catch (FormatException)
+        catch (Exception ex) when (ex is FormatException || ex is ArgumentException)
         {
             Console.WriteLine($"Version format unknown! Local: {cleanCurrent}, Remote: {cleanRemote} ");
         }

@@ -43,6 +43,9 @@ out=$(update nightly)
 check "tag that is no version is downloaded" grep -qF "Version format unknown" <<< "$out"
 check "file that is no zip is kept as it is" cmp -s notes.txt nightly/notes.txt
 
+release v4 notes.txt && mkdir short && : > short/version.txt
+check "empty version file and one-number tag are no version" grep -qF "Version format unknown! Local: , Remote: 4" <<< "$(update short)"
+
 echo "not a zip" > broken.zip && release v3.0.0 broken.zip
 check "broken zip is an unpacking error" grep -qF "Unpacking error:" <<< "$(update broken)"
 
