@@ -16,9 +16,9 @@ class Program
     {
         string currentDirectory = Directory.GetCurrentDirectory();
         string exePath = Path.Combine(currentDirectory, "DD Racer.exe");
-        string version_file = Path.Combine(Directory.GetCurrentDirectory(), "version.txt");
+        string versionFile = Path.Combine(Directory.GetCurrentDirectory(), "version.txt");
 
-        string currentVersion = File.Exists(version_file) ? File.ReadAllText(version_file) : "0.0.0";
+        string currentVersion = File.Exists(versionFile) ? File.ReadAllText(versionFile) : "0.0.0";
 
         using HttpClient client = new HttpClient();
         client.DefaultRequestHeaders.Add("User-Agent", "C# Update Client");
