@@ -16,7 +16,7 @@ class Program
     {
         string currentDirectory = Directory.GetCurrentDirectory();
         string exePath = Path.Combine(currentDirectory, "DD Racer.exe");
-        string versionFile = Path.Combine(Directory.GetCurrentDirectory(), "version.txt");
+        string versionFile = Path.Combine(currentDirectory, "version.txt");
 
         string currentVersion = File.Exists(versionFile) ? File.ReadAllText(versionFile) : "0.0.0";
 
